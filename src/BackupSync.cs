@@ -445,6 +445,7 @@ namespace BackupSync
           {
             Console.WriteLine("Backup at target destination is corrupt, please rerun the synchronization with the -a flag.");
             errors.Add("Backup at target destination is corrupt, please rerun the synchronization with the -a flag.");
+            targetCorrupt = true;
           }
         }
         else
