@@ -15,10 +15,9 @@ namespace BackupSync
   {
     /// <summary>
     /// Walks both sorted lists side by side, like a merge. Both lists come from GetFiles, so both
-    /// follow the same order: subfolders first, then files, each level sorted. A target entry that
-    /// matches the current source entry moves the source pointer on. Any target entry that doesn't
-    /// match is taken to be absent from the source and is deleted. This depends on every source
-    /// file already being in the target, which the caller checks by comparing list sizes first.
+    /// follow the same order: subfolders first, then files, each level sorted. A target entry found
+    /// at or after the current source entry moves the source pointer past it. Any target entry not
+    /// found there is absent from the source and is deleted.
     /// </summary>
     private static void CompareFiles(string sourcePath, string targetPath, List<string> sourceFiles, List<string> targetFiles, List<string> errors, bool deleteAll)
     {
@@ -31,12 +30,15 @@ namespace BackupSync
 
         if (y < sourceFiles.Count)
         {
-          // Gets the relative path. For root "C:\src\", GetDirectoryName gives "C:\src" (6 chars),
-          // so Substring(7) of "C:\src\a\b.txt" leaves "a\b.txt". Target paths are cut the same
-          // way, so the two sides compare as relative names.
-          if (targetFiles[z].Substring(Path.GetDirectoryName(targetPath).Length + 1).Equals(sourceFiles[y].Substring(Path.GetDirectoryName(sourcePath).Length + 1)))
+          // Gets the relative path. Root "C:\src\" is 7 chars, so Substring(7) of "C:\src\a\b.txt"
+          // leaves "a\b.txt"; a drive root such as "E:\" works the same way. The target's relative
+          // path is looked for from the current source entry on, so source entries that are missing
+          // from the target, such as a file whose copy failed, are passed over.
+          int x = sourceFiles.IndexOf(sourcePath + targetFiles[z].Substring(targetPath.Length), y);
+
+          if (x >= 0)
           {
-            y++;
+            y = x + 1;
           }
           else
           {
@@ -67,9 +69,11 @@ namespace BackupSync
 
         if (y < sourceFolders.Count)
         {
-          if (targetFolders[z].Substring(Path.GetDirectoryName(targetPath).Length + 1).Equals(sourceFolders[y].Substring(Path.GetDirectoryName(sourcePath).Length + 1)))
+          int x = sourceFolders.IndexOf(sourcePath + targetFolders[z].Substring(targetPath.Length), y);
+
+          if (x >= 0)
           {
-            y++;
+            y = x + 1;
           }
           else
           {
@@ -101,10 +105,10 @@ namespace BackupSync
         {
           // Builds the target path from targetPath plus the relative name. With "D:\bak\" and
           // "a\empty" this gives "D:\bak\a\empty".
-          if (!Directory.Exists(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1)) && Directory.GetFiles(sourceFolders[i]).Length == 0)
+          if (!Directory.Exists(targetPath + source.Substring(sourcePath.Length)) && Directory.GetFiles(sourceFolders[i]).Length == 0)
           {
-            Directory.CreateDirectory(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1));
-            Console.WriteLine("Creating " + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1) + " at target path...");
+            Directory.CreateDirectory(targetPath + source.Substring(sourcePath.Length));
+            Console.WriteLine("Creating " + source.Substring(sourcePath.Length) + " at target path...");
           }
         }
         catch (Exception e)
@@ -130,7 +134,7 @@ namespace BackupSync
       {
         Console.WriteLine("Checking file " + (i + 1) + " of " + sourceFiles.Count + "...");
 
-        if (copyAll || (File.GetAttributes(source) & FileAttributes.Archive) == FileAttributes.Archive || !File.Exists(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1)))
+        if (copyAll || (File.GetAttributes(source) & FileAttributes.Archive) == FileAttributes.Archive || !File.Exists(targetPath + source.Substring(sourcePath.Length)))
         {
           bool retry = false;
           int retries = 0;
@@ -141,24 +145,24 @@ namespace BackupSync
           {
             if (!retry)
             {
-              Console.WriteLine("Copying " + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1) + " to target path...");
+              Console.WriteLine("Copying " + source.Substring(sourcePath.Length) + " to target path...");
             }
             else if (retries < 3)
             {
-              Console.WriteLine("Retrying to copy " + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1) + " to target path...");
+              Console.WriteLine("Retrying to copy " + source.Substring(sourcePath.Length) + " to target path...");
             }
 
             try
             {
               // Creates the target's parent folders, since FileMode.Create won't create missing
               // directories.
-              if (!Directory.Exists(Path.GetDirectoryName(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1))))
+              if (!Directory.Exists(Path.GetDirectoryName(targetPath + source.Substring(sourcePath.Length))))
               {
-                Directory.CreateDirectory(Path.GetDirectoryName(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1)));
+                Directory.CreateDirectory(Path.GetDirectoryName(targetPath + source.Substring(sourcePath.Length)));
               }
 
-              FileStream inStream = new FileStream(source, FileMode.Open, FileAccess.Read);
-              FileStream outStream = new FileStream(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1), FileMode.Create, FileAccess.Write);
+              using FileStream inStream = new FileStream(source, FileMode.Open, FileAccess.Read);
+              using FileStream outStream = new FileStream(targetPath + source.Substring(sourcePath.Length), FileMode.Create, FileAccess.Write);
 
               BinaryReader br = new BinaryReader(inStream);
               BinaryWriter bw = new BinaryWriter(outStream);
@@ -186,10 +190,11 @@ namespace BackupSync
 
               Console.WriteLine("Calculating and comparing checksums...");
 
-              if (GetMD5HashFromFile(source) != GetMD5HashFromFile(targetPath + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1)))
+              if (GetMD5HashFromFile(source) != GetMD5HashFromFile(targetPath + source.Substring(sourcePath.Length)))
               {
                 Console.Write("Checksum error!");
-                Console.WriteLine("Checksum error: " + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1));
+                Console.WriteLine("Checksum error: " + source.Substring(sourcePath.Length));
+                errors.Add("Checksum error: " + source.Substring(sourcePath.Length));
                 retries++;
                 retry = true;
               }
@@ -199,7 +204,7 @@ namespace BackupSync
                 // that a retry happened.
                 if (retry)
                 {
-                  errors.Add("Checksum OK: " + source.Substring(Path.GetDirectoryName(sourcePath).Length + 1));
+                  errors.Add("Checksum OK: " + source.Substring(sourcePath.Length));
                 }
 
                 Console.WriteLine("Checksum OK.");
@@ -226,7 +231,7 @@ namespace BackupSync
     {  
       MD5 md5 = new MD5CryptoServiceProvider();
 
-      FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);  
+      using FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);  
       byte[] hashBytes = md5.ComputeHash(file);  
       file.Close();
 
@@ -248,7 +253,7 @@ namespace BackupSync
     {
       if (!deleteAll)
       {
-        Console.WriteLine(targetFile.Substring(Path.GetDirectoryName(targetPath).Length + 1) + " does not exist in source path and will be deleted.");
+        Console.WriteLine(targetFile.Substring(targetPath.Length) + " does not exist in source path and will be deleted.");
         Console.WriteLine("Are you sure you want to delete the file? (Y/n): ");
         string input = Console.ReadLine();
 
@@ -257,7 +262,7 @@ namespace BackupSync
           try
           {
             File.Delete(targetFile);
-            Console.WriteLine(targetFile.Substring(Path.GetDirectoryName(targetPath).Length + 1) + " has been deleted.");
+            Console.WriteLine(targetFile.Substring(targetPath.Length) + " has been deleted.");
           }
           catch (Exception e)
           {
@@ -271,7 +276,7 @@ namespace BackupSync
         try
         {
           File.Delete(targetFile);
-          Console.WriteLine(targetFile.Substring(Path.GetDirectoryName(targetPath).Length + 1) + " has been deleted.");
+          Console.WriteLine(targetFile.Substring(targetPath.Length) + " has been deleted.");
         }
         catch(Exception e)
         {
@@ -290,7 +295,7 @@ namespace BackupSync
       try
       {
         Directory.Delete(targetFolder);
-        Console.WriteLine(targetFolder.Substring(Path.GetDirectoryName(targetPath).Length + 1) + " has been deleted.");
+        Console.WriteLine(targetFolder.Substring(targetPath.Length) + " has been deleted.");
       }
       catch (Exception e)
       {
@@ -317,7 +322,7 @@ namespace BackupSync
       {
         try
         {
-          GetFiles(folder, files, errors);
+          success = GetFiles(folder, files, errors) && success;
         }
         catch(Exception e)
         {
@@ -360,7 +365,7 @@ namespace BackupSync
       {
         try
         {
-          GetFolders(xFolder, folders, errors);
+          success = GetFolders(xFolder, folders, errors) && success;
         }
         catch(Exception e)
         {
@@ -414,8 +419,7 @@ namespace BackupSync
         if (success)
         {
           // After copying, the target can hold fewer files than the source only if something went
-          // missing. The merge walk in CompareFiles can't handle that case, so the deletion steps
-          // are skipped.
+          // missing, so the backup counts as corrupt and the deletion steps are skipped.
           if (targetFiles.Count >= sourceFiles.Count)
           {
             Console.WriteLine("Checking for deleted files...");
@@ -478,8 +482,8 @@ namespace BackupSync
       // It also holds the final summary line.
       if (errPath != null)
       {
-        FileStream fStream = new FileStream(errPath, FileMode.Create, FileAccess.Write);
-        StreamWriter sWriter = new StreamWriter(fStream);
+        using FileStream fStream = new FileStream(errPath, FileMode.Create, FileAccess.Write);
+        using StreamWriter sWriter = new StreamWriter(fStream);
 
         foreach (string xError in errors)
         {

@@ -35,8 +35,8 @@ namespace BackupSync
         string sourcePath = args[0];
         string targetPath = args[1];
 
-        // A trailing separator is required. BackupSync cuts relative paths with GetDirectoryName,
-        // which only returns the root folder itself when the path ends in a separator.
+        // A trailing separator is required. BackupSync cuts relative paths off by the length of
+        // the root, so the root must end in a separator.
         if (!sourcePath.EndsWith(Path.DirectorySeparatorChar.ToString())) { sourcePath = sourcePath + Path.DirectorySeparatorChar; }
         if (!targetPath.EndsWith(Path.DirectorySeparatorChar.ToString())) { targetPath = targetPath + Path.DirectorySeparatorChar; }
 

@@ -187,16 +187,50 @@ namespace BackupSync.Tests
       Assert.True(File.Exists(Path.Combine(target, "q.txt")));
     }
 
-    [Fact]
-    public void TooLongPathInTheSourceStopsTheRun()
+    [Theory]
+    [InlineData("")]
+    [InlineData("sub")]
+    public void TooLongPathInTheSourceStopsTheRun(string folder)
     {
       Write(source, "a.txt", "a");
-      Write(source, new string('L', 250) + ".txt", "long");
+      Write(source, Path.Combine(folder, new string('L', 250) + ".txt"), "long");
 
       string output = Run("", source, target);
 
       Assert.Contains("Error could not synchronize!", Lines(output));
       Assert.Empty(Directory.GetFileSystemEntries(target));
+    }
+
+    [Fact]
+    public void DeletionWalksPassOverSourceEntriesMissingFromTheTarget()
+    {
+      Write(source, "a.txt", "a");
+      Write(source, "b.txt", "b");
+      Write(source, "c.txt", "c");
+      Directory.CreateDirectory(Path.Combine(source, "e"));
+      Directory.CreateDirectory(Path.Combine(source, "f"));
+      // The folder b.txt makes the copy of b.txt fail, and the file e makes creating the folder e fail.
+      Directory.CreateDirectory(Path.Combine(target, "b.txt"));
+      Write(target, "d.txt", "d");
+      Write(target, "e", "blocks the folder e");
+
+      string output = Run("", source, target);
+
+      Assert.Contains("d.txt does not exist in source path and will be deleted.", Lines(output));
+      Assert.DoesNotContain("c.txt does not exist in source path and will be deleted.", Lines(output));
+      Assert.True(Directory.Exists(Path.Combine(target, "f")));
+    }
+
+    [Fact]
+    public void ChecksumErrorOnEveryAttemptIsLoggedAndNotReportedAsSuccess()
+    {
+      string log = Path.Combine(root, "log.txt");
+      // A file under /proc reports length 0 but has content, so each copy of it comes out empty.
+      File.CreateSymbolicLink(Path.Combine(source, "version"), "/proc/version");
+
+      Run("", "-l", log, source, target);
+
+      Assert.Equal(new[] { "Checksum error: version", "Checksum error: version", "Checksum error: version", "Source and Target paths synchronized with some errors!" }, File.ReadAllLines(log));
     }
 
     [Fact]
